@@ -63,8 +63,11 @@ namespace CyveFen {
    // ignored so startup goes on without an engine.
    try{string handoff=System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"engine-path.txt");if(System.IO.File.Exists(handoff))engineFolder=System.IO.File.ReadAllText(handoff).Trim();}catch{}
    try{if(!System.IO.File.Exists(System.IO.Path.Combine(engineFolder,"ffmpeg.exe"))&&System.IO.File.Exists(Preference))engineFolder=System.IO.File.ReadAllText(Preference).Trim();}catch{}
-   // engine.Folder stays unset when no ffmpeg.exe is found, and Encode then refuses to start.
-   if(System.IO.File.Exists(System.IO.Path.Combine(engineFolder,"ffmpeg.exe"))){engine.Folder=engineFolder;Text("EngineStatus","Encoding engine is ready.");Text("EngineNote","Local encoding. Nothing is uploaded.");}
+   // When no ffmpeg.exe is found, EngineDiscovery searches the other usual places; engine.Folder
+   // stays unset, and Encode refuses to start, unless it finds a working engine. Its result is
+   // applied on the UI thread.
+   Action<string> ready=delegate(string folder){engine.Folder=folder;Text("EngineStatus","Encoding engine is ready.");Text("EngineNote","Local encoding. Nothing is uploaded.");};
+   if(System.IO.File.Exists(System.IO.Path.Combine(engineFolder,"ffmpeg.exe")))ready(engineFolder);else EngineDiscovery.Find(CancellationToken.None).ContinueWith(t=>{if(t.Exception==null&&t.Result!=null)Window.Dispatcher.BeginInvoke(new Action(delegate{ready(t.Result);}));});
    Refresh();
   }
   /// <summary>
