@@ -176,11 +176,10 @@ public class Engine
             var record = new { app = "cyvefen", version = "0.4.0-preview", created = DateTime.UtcNow.ToString("o"), source = Path.GetFileName(input), destination = Path.GetFileName(final), codec = output.Codec, format = s.Format, width = output.Width, height = output.Height, fps = output.Fps, duration_seconds = output.Seconds, bytes = output.Bytes, sha256 = sha, verified = s.Verify, audio = s.Audio && m.HasAudio ? "PCM 24-bit stereo 48 kHz" : "none", texture_baseline_mb = plan.VideoMB, peak_mb_s = output.Bytes / output.Seconds / 1_000_000, screens = s.Screens, required_archive_drive_mb = plan.RequiredMB, reserve_percent = s.Reserve, playout_gbit_per_screen = output.Bytes * 8.0 / 800_000_000 / 60, standard_playout_gbit_per_worker = output.Bytes * 8.0 / 8_000_000_000 / 60, limitations = new[] { "Whole-file average is not peak disk throughput or a playback benchmark.", "Texture baseline excludes content-dependent Snappy savings and container headers.", "Full output decoding checks the video, not a particular media-server configuration.", "Transfer estimates assume 80% efficiency and sufficient storage speed.", "The report excludes absolute source paths." } };
             // CreateNew fails if a report appeared since the earlier check, so it is never
             // overwritten.
-            using (var rs = new FileStream(report, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            using (var w = new StreamWriter(rs, new UTF8Encoding(false))) w.Write(new JavaScriptSerializer().Serialize(record));
-            // The report is written before the move; if the move fails the report is removed so no
-            // report exists without its video.
-            try { File.Move(temporary, final); promoted = true; }
+            var rs = new FileStream(report, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            // The report is written before the move; if writing it or the move fails the report is
+            // removed so no report exists without its video.
+            try { using (rs) using (var w = new StreamWriter(rs, new UTF8Encoding(false))) w.Write(new JavaScriptSerializer().Serialize(record)); File.Move(temporary, final); promoted = true; }
             catch { File.Delete(report); throw; }
             progress?.Invoke(100);
             return final;
