@@ -100,7 +100,7 @@ namespace CyveFen {
   /// visible only while busy.
   /// </summary>
   void SetBusy(bool value){busy=value;if(value){cancel?.Dispose();cancel=new CancellationTokenSource();}foreach(string n in new[]{"AddFiles","ClearFiles","ChooseOutput","Preflight","Encode","Settings","Format"})C<FrameworkElement>(n).IsEnabled=!value;C<Button>("Cancel").IsEnabled=value;C<Button>("Cancel").Visibility=value?Visibility.Visible:Visibility.Collapsed;}
-  async void ChooseEngine(){var d=new Microsoft.Win32.OpenFileDialog{Title="Choose ffmpeg.exe",Filter="FFmpeg engine|ffmpeg.exe"};if(d.ShowDialog(Window)!=true)return;try{engine.Folder=System.IO.Path.GetDirectoryName(d.FileName);await engine.Check(CancellationToken.None);Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Preference));File.WriteAllText(Preference,engine.Folder);Text("EngineStatus","Encoding engine is ready.");}catch(Exception e){Text("EngineStatus",e.Message);}}
+  async void ChooseEngine(){var d=new Microsoft.Win32.OpenFileDialog{Title="Choose ffmpeg.exe",Filter="FFmpeg engine|ffmpeg.exe"};if(d.ShowDialog(Window)!=true)return;try{var chosen=new Engine{Folder=System.IO.Path.GetDirectoryName(d.FileName)};await chosen.Check(CancellationToken.None);engine.Folder=chosen.Folder;Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Preference));File.WriteAllText(Preference,engine.Folder);Text("EngineStatus","Encoding engine is ready.");}catch(Exception e){Text("EngineStatus",e.Message);}}
   /// <summary>
   /// Screen updates are limited to about ten per second. A value of 100, or one lower than the last
   /// shown value, always goes through so the final and reset states are never dropped.
