@@ -1,20 +1,5 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
 using System.Linq;
-using System.Runtime;
-using System.Runtime.Serialization.Formatters;
-using System.Web;
-using System.Web.UI;
-using System.Web.Script;
-using System.Web.Script.Serialization;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Markup;
-using System.Windows.Interop;
-using System.Windows.Media;
-using Microsoft.Win32;
 namespace CyveFen {
  public class Settings {
   public string Format="hap_q",Compressor="snappy",Rate="source"; public int Chunks=4; public bool Pad,Audio=true,Verify=true; public int Screens=1; public double DriveMB=1000,Reserve=25;
