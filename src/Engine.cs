@@ -88,7 +88,7 @@ public class Engine
         if (r.Code != 0) throw new Exception("Could not read media: " + Short(r.Error));
         // Only the first video stream is used; audio is recorded as present if any audio stream
         // exists.
-        var d = (Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(r.Output);
+        var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(r.Output);
         var streams = ((IEnumerable)d["streams"]).Cast<Dictionary<string, object>>().ToList();
         var v = streams.FirstOrDefault(x => Str(x, "codec_type") == "video") ?? throw new Exception("No video track found.");
         var f = (Dictionary<string, object>)d["format"]; string rate = Str(v, "avg_frame_rate");
