@@ -23,7 +23,7 @@ public class Engine
     /// doubled plus one, and a run at the end is doubled so it cannot escape the closing quote; "a
     /// b\" becomes "a b\\".
     /// </summary>
-    public static string Q(string arg)
+    public static string Quote(string arg)
     {
         var s = new StringBuilder("\""); int slash = 0;
         foreach (char c in arg) { if (c == '\\') slash++; else if (c == '"') { s.Append('\\', slash * 2 + 1); s.Append(c); slash = 0; } else { s.Append('\\', slash); slash = 0; s.Append(c); } }
@@ -50,7 +50,7 @@ public class Engine
     public async Task<RunResult> Run(string exe, IEnumerable<string> args, CancellationToken token, Action<double>? progress = null, double seconds = 1)
     {
         token.ThrowIfCancellationRequested();
-        var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(Q))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Folder };
+        var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(Quote))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Folder };
         var p = new Process { StartInfo = psi };
         try
         {

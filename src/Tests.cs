@@ -25,7 +25,7 @@ public static class Tests
         m.Width = 1919; bool odd_rejected = false; try { Budget.Make(m, s); } catch { odd_rejected = true; } Is(odd_rejected, "odd dimensions rejected");
         s.Pad = true; Is(Budget.Make(m, s).Width == 1920, "explicit padding");
         Is(Math.Abs(Engine.Ratio("30000/1001") - 29.97002997) < .0000001, "rational fps");
-        Is(Engine.Q("a b\\") == "\"a b\\\\\"", "Windows trailing slash quoting");
+        Is(Engine.Quote("a b\\") == "\"a b\\\\\"", "Windows trailing slash quoting");
         notes.Add("Arithmetic, reserve, frame rate, explicit padding and path quoting passed.");
         // Real encoding runs only when an engine folder and a work folder are both given.
         if (args.Length >= 2)
